@@ -1,0 +1,472 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Xml;
+
+internal partial class Module1
+{
+	[DllImport("SChannel.dll", CallingConvention = CallingConvention.StdCall, EntryPoint = "SslEmptyCache")]
+	public static extern unsafe bool SslEmptyCache(sbyte *pszTargetName, int dwFlags);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe extern static void *NewArray(ulong p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe extern static void DeleteArray(void *p0);
+
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "wcscpy_s", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe extern static int wcscpy_s(char *p0, ulong p1, char *p2);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe extern static ulong getLPTSTRSize(char *p0);
+
+	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe extern static ulong getLPTSTRLength(char *p0);
+
+	[DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "SendMessageW", SetLastError = true)]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[SuppressUnmanagedCodeSecurity]
+	internal unsafe extern static long SendMessageW(HWND__ *p0, uint p1, ulong p2, long p3);
+
+	/// <summary>
+	/// True only for the six listed card access codes.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsCardAccessError(uint rv)
+	{
+		switch (rv)
+		{
+		case 184549479u:
+		case 184549481u:
+		case 184549484u:
+		case 184549482u:
+		case 184549477u:
+		case 184549478u:
+			break;
+		default:
+		{
+			bool result = false;
+			return result;
+		}
+		}
+		return true;
+	}
+
+	internal static HashAlgorithm GetHashAlgorithmFromName(string hashAlgorithm)
+	{
+		switch (hashAlgorithm)
+		{
+		case "SHA1":
+			return new SHA1Managed();
+		case "SHA256":
+			return new SHA256Managed();
+		case "SHA384":
+			return new SHA384Managed();
+		case "SHA512":
+			return new SHA512Managed();
+		default:
+			// Only these four names are accepted. Names are case-sensitive.
+			throw new ArgumentException("Unsupported hash algorithm: " + hashAlgorithm);
+		}
+	}
+
+	internal static byte[] CanonicalizeData(string xmlToProcess, Transform canonicalizationMethod, Encoding encoding)
+	{
+		return CanonicalizeXML(xmlToProcess, canonicalizationMethod, encoding);
+	}
+
+	internal static byte[] CanonicalizeAndHashData(string xmlToProcess, Transform canonicalizationMethod, string hashAlgorithmName, Encoding encoding)
+	{
+		MemoryStream memoryStream = new MemoryStream(CanonicalizeXML(xmlToProcess, canonicalizationMethod, encoding));
+		HashAlgorithm hashAlgorithmFromName = GetHashAlgorithmFromName(hashAlgorithmName);
+		return hashAlgorithmFromName.ComputeHash(memoryStream);
+	}
+
+	internal static byte[] HashDataManaged(byte[] inputToHash, string hashAlgorithmName)
+	{
+		MemoryStream inputStream = new MemoryStream(inputToHash);
+		HashAlgorithm hashAlgorithmFromName = GetHashAlgorithmFromName(hashAlgorithmName);
+		return hashAlgorithmFromName.ComputeHash(inputStream);
+	}
+
+	/// <summary>
+	/// Returns the index of the last matching certificate, or -1 if none matches or the input is
+	/// null or empty. numberOfMatches receives the count of all matches.
+	/// </summary>
+	internal unsafe static int FindCertificateInCollection(X509Certificate2Collection collectionToSearch, string certificateSearchName, int* numberOfMatches)
+	{
+		if (collectionToSearch == null)
+		{
+			return -1;
+		}
+		if (string.IsNullOrEmpty(certificateSearchName))
+		{
+			return -1;
+		}
+		string text = null;
+		string text2 = null;
+		// A value of the form "subject;issuer;serial" narrows the match by issuer and serial
+		// number. Any other number of parts is compared whole against the subject name.
+		string[] array = certificateSearchName.Split(new string[1] { ";" }, StringSplitOptions.None);
+		if (array.Length == 3)
+		{
+			certificateSearchName = array[0];
+			text = array[1];
+			text2 = array[2];
+		}
+		int result = -1;
+		*numberOfMatches = 0;
+		for (int i = 0; i < collectionToSearch.Count; i++)
+		{
+			X509Certificate2 x509Certificate = collectionToSearch[i];
+			if (x509Certificate.GetNameInfo(X509NameType.SimpleName, forIssuer: false) == certificateSearchName && (text == null || x509Certificate.GetNameInfo(X509NameType.SimpleName, forIssuer: true) == text) && (text2 == null || x509Certificate.SerialNumber == text2))
+			{
+				*numberOfMatches = *numberOfMatches + 1;
+				result = i;
+			}
+		}
+		return result;
+	}
+
+	internal static string ToBase64String(string input)
+	{
+		return Convert.ToBase64String(Encoding.UTF8.GetBytes(input));
+	}
+
+	internal static string FromBase64String(string input)
+	{
+		byte[] bytes = Convert.FromBase64String(input);
+		return Encoding.UTF8.GetString(bytes);
+	}
+
+	internal unsafe static void byteToNETByte(byte* data, ref byte[] dataOut, int len)
+	{
+		IntPtr source = new IntPtr(data);
+		byte[] array = new byte[len];
+		dataOut = array;
+		Marshal.Copy(source, array, 0, len);
+	}
+
+	/// <summary>
+	/// Local time formatted as yyyy-MM-ddTHH:mm:ss with no offset, wrapped in double quotes.
+	/// </summary>
+	internal static string getCurrentDateAndTime()
+	{
+		string text = "\"";
+		text = text + Convert.ToString(DateTime.Now.Year) + "-";
+		text = text + Convert.ToString(DateTime.Now.Month).PadLeft(2, '0') + "-";
+		text = text + Convert.ToString(DateTime.Now.Day).PadLeft(2, '0') + "T";
+		text = text + Convert.ToString(DateTime.Now.Hour).PadLeft(2, '0') + ":";
+		text = text + Convert.ToString(DateTime.Now.Minute).PadLeft(2, '0') + ":";
+		return text + Convert.ToString(DateTime.Now.Second).PadLeft(2, '0') + "\"";
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsTimestampExpired(string unixTimestampMs)
+	{
+		long result = 0L;
+		// A value that cannot be parsed counts as expired.
+		if (!long.TryParse(unixTimestampMs, out result))
+		{
+			return true;
+		}
+		DateTime dateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+		// Milliseconds since 1970-01-01 UTC, compared against UTC now.
+		DateTime t = dateTime.AddMilliseconds(result);
+		return DateTime.UtcNow > t;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool isItemInList(string stringList, string item, [MarshalAs(UnmanagedType.U1)] bool containsToMatch)
+	{
+		item = item.ToLower().Trim();
+		stringList = stringList.ToLower().Trim();
+		checked
+		{
+			if (stringList != "")
+			{
+				string[] array = stringList.Split(';');
+				int num = 0;
+				while (true)
+				{
+					if (num < array.Length)
+					{
+						if (containsToMatch)
+						{
+							if (item.Contains(array[num]))
+							{
+								return true;
+							}
+						}
+						else if (item.Equals(array[num]))
+						{
+							break;
+						}
+						num++;
+						continue;
+					}
+					return false;
+				}
+				return true;
+			}
+			return false;
+		}
+	}
+
+	internal static string addItemToList(string stringList, string item)
+	{
+		item = item.Trim();
+		if (isItemInList(stringList, item, false))
+		{
+			return stringList;
+		}
+		// The separator is added only when the list already has content, so no leading ';' is
+		// produced.
+		string text = ((stringList.Length > 0) ? ";" : "");
+		return stringList + text + item;
+	}
+
+	internal static string removeItemFromList(string stringList, string item)
+	{
+		item = item.Trim();
+		if (!isItemInList(stringList, item, false))
+		{
+			return stringList;
+		}
+		// Replace is case-sensitive and removes every occurrence of the text, including
+		// occurrences inside longer entries.
+		stringList = stringList.Replace(item, "");
+		stringList = stringList.Replace(";;", ";");
+		return stringList.Trim(';');
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsCorrectOSVersion()
+	{
+		int num;
+		// Accepts version 5.1 and above, or any major version of 6 or higher.
+		if (Environment.OSVersion.Version.Major == 5 && Environment.OSVersion.Version.Minor >= 1)
+		{
+			num = 1;
+		}
+		else
+		{
+			OperatingSystem oSVersion = Environment.OSVersion;
+			num = ((oSVersion.Version.Major >= 6) ? 1 : 0);
+		}
+		return (byte)num != 0;
+	}
+
+	internal static uint checkGlobalIHISHandle(int handle)
+	{
+		return 0u;
+	}
+
+	internal static uint loadIHIS2Config(string path, ref XmlDocument configDoc)
+	{
+		XmlDocument xmlDocument = new XmlDocument();
+		try
+		{
+			// Only IOException and XmlException are mapped to codes. Other exceptions propagate,
+			// and configDoc changes only on success.
+			xmlDocument.Load(path + "\\IHIS2config.xml");
+		}
+		catch (IOException ex)
+		{
+			string ctxName = "loadIHIS2Config";
+			string opString = "Exception";
+			setErrorCode(ex.Message, opString, ctxName);
+			return 184549379u;
+		}
+		catch (XmlException ex2)
+		{
+			string ctxName2 = "loadIHIS2Config";
+			string opString2 = "Exception";
+			setErrorCode(ex2.Message, opString2, ctxName2);
+			return 184549401u;
+		}
+		configDoc = xmlDocument;
+		return 0u;
+	}
+
+	internal unsafe static void SetGlobalData(char* xml, int* size)
+	{
+		// The previous buffer is freed first, so only the most recent copy stays allocated.
+		if (GlobalXmlData != (void*)0)
+		{
+			DeleteArray(GlobalXmlData);
+		}
+		// A null input clears the shared data and reports a size of 0.
+		if (xml == (void*)0)
+		{
+			GlobalXmlData = null;
+			*size = 0;
+		}
+		else
+		{
+			ulong lPTSTRLength = getLPTSTRLength(xml);
+			// Lengths above long.MaxValue request ulong.MaxValue bytes instead of letting the
+			// doubling wrap, so the allocation fails. Example: 10 characters gives 20 bytes.
+			ulong num = ((lPTSTRLength <= 9223372036854775807L) ? checked(lPTSTRLength * 2) : ulong.MaxValue);
+			GlobalXmlData = (char*)NewArray(num);
+			// The count passed here is in characters, while the allocation above is in bytes.
+			wcscpy_s(GlobalXmlData, getLPTSTRLength(xml), xml);
+			*size = (int)getLPTSTRSize(GlobalXmlData);
+		}
+	}
+
+	internal unsafe static int Java_si_velvilio_ihis2_IHIS2Jni_jniSetData(JNIEnv_* _env, _jobject* _self, int _handle, _jstring* _xmlData)
+	{
+		return Java_si_velvilio_ihis2_IHIS2Jni_jniGetData(_env, _self, _handle, _xmlData);
+	}
+
+	internal unsafe static long SendMessage(HWND__* hWnd, uint Msg, ulong wParam, long lParam)
+	{
+		return SendMessageW(hWnd, Msg, wParam, lParam);
+	}
+
+	/// <summary>
+	/// Collapses the listed PIN manager codes into one general code. All other codes pass through
+	/// unchanged.
+	/// </summary>
+	internal static int PINManagerErrorMapping(int rv)
+	{
+		switch (rv)
+		{
+		case 184550144:
+		case 184550145:
+		case 184550146:
+		case 184550147:
+		case 184550148:
+		case 184550149:
+		case 184550151:
+		case 184550152:
+			return 184549457;
+		default:
+			return rv;
+		}
+	}
+
+	internal static XmlTextReader getXmlFromString(string xml)
+	{
+		XmlTextReader reader = new XmlTextReader(new StringReader(xml));
+		// Without a resolver, external DTDs and entities are not fetched.
+		reader.XmlResolver = null;
+		return reader;
+	}
+
+	/// <summary>
+	/// Removes the whole line that holds the identifier. Example: "a\nX1\nb" with "X1" gives
+	/// "a\nb". An empty identifier, or one that is not found, leaves the text unchanged.
+	/// </summary>
+	internal static string removeXmlTemplateIdentifier(string xml, string identifier)
+	{
+		if (identifier.Length <= 0)
+		{
+			return xml;
+		}
+		int num = xml.IndexOf(identifier);
+		if (num < 0)
+		{
+			return xml;
+		}
+		int num2 = xml.Substring(0, num).LastIndexOf("\n");
+		int startIndex = ((num2 >= 0) ? num2 : num);
+		checked
+		{
+			int num3 = startIndex + 1;
+			int num4 = xml.Substring(num3, xml.Length - startIndex - 1).IndexOf("\n");
+			// If there is no newline after the line start, only the identifier length plus one
+			// character is removed.
+			if (num4 <= 0)
+			{
+				num4 = identifier.Length;
+			}
+			string text = "";
+			return xml.Replace(xml.Substring(num3, num4 + 1), text);
+		}
+	}
+
+	internal unsafe static string TransformAPIintoISIScheme(char* xmlData, XmlDocument returnXMLdoc)
+	{
+		string text = toString(xmlData);
+		XmlDocument xmlDocument = new XmlDocument();
+		xmlDocument.PreserveWhitespace = true;
+		xmlDocument.LoadXml(text);
+		// Each "//" query searches the whole document, not only below the element it is called on.
+		XmlElement xmlElement = (XmlElement)returnXMLdoc.SelectSingleNode("//*[name()='VhodniPodatki']");
+		XmlElement xmlElement2 = (XmlElement)xmlDocument.SelectSingleNode("//*[name()='VhodniPodatki']");
+		XmlElement xmlElement3;
+		if (xmlElement2 != null)
+		{
+			xmlElement3 = (XmlElement)xmlElement2.SelectSingleNode("//*[name()='VsebinskiPodatki']");
+		}
+		else
+		{
+			XmlElement xmlElement4 = null;
+			xmlElement3 = xmlElement4;
+		}
+		if (xmlElement != null)
+		{
+			if (xmlElement3 != null)
+			{
+				// The content data is copied into the target document before the system and
+				// technical elements are removed from it.
+				xmlElement.AppendChild(returnXMLdoc.ImportNode(xmlElement3, deep: true));
+			}
+			xmlElement3 = (XmlElement)xmlElement.SelectSingleNode("//*[name()='SistemskiPodatki']");
+		}
+		else
+		{
+			xmlElement3 = null;
+		}
+		XmlElement tehnicniPodatki;
+		if (xmlElement != null)
+		{
+			tehnicniPodatki = (XmlElement)xmlElement.SelectSingleNode("//*[name()='TehnicniPodatki']");
+		}
+		else
+		{
+			XmlElement xmlElement5 = null;
+			tehnicniPodatki = xmlElement5;
+		}
+		if (xmlElement3 != null)
+		{
+			xmlElement.RemoveChild(xmlElement3);
+		}
+		if (tehnicniPodatki != null)
+		{
+			xmlElement.RemoveChild(tehnicniPodatki);
+		}
+		// SistemskiPodatki is looked up again after the removals above, so a second occurrence is
+		// also removed.
+		if (xmlElement != null)
+		{
+			xmlElement3 = (XmlElement)xmlElement.SelectSingleNode("//*[name()='SistemskiPodatki']");
+		}
+		else
+		{
+			XmlElement xmlElement6 = null;
+			xmlElement3 = xmlElement6;
+		}
+		if (xmlElement3 != null)
+		{
+			xmlElement.RemoveChild(xmlElement3);
+		}
+		// The final rename is a plain text replace, so it also changes any other text containing
+		// TehnicniPodatki.
+		return returnXMLdoc.InnerXml.Replace("TehnicniPodatki", "VsebinskiPodatki");
+	}
+}
