@@ -14,31 +14,53 @@ internal partial class Module1
 	[DllImport("SChannel.dll", CallingConvention = CallingConvention.StdCall, EntryPoint = "SslEmptyCache")]
 	public static extern unsafe bool SslEmptyCache(sbyte *pszTargetName, int dwFlags);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe extern static void *NewArray(ulong p0);
+	internal unsafe static void *NewArray(ulong p0)
+	{
+		return NativeMemory.Alloc(checked((nuint)p0));
+	}
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe extern static void DeleteArray(void *p0);
+	internal unsafe static void DeleteArray(void *p0)
+	{
+		NativeMemory.Free(p0);
+	}
 
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "wcscpy_s", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe extern static int wcscpy_s(char *p0, ulong p1, char *p2);
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe extern static ulong getLPTSTRSize(char *p0);
+	internal unsafe static ulong getLPTSTRSize(char *p0)
+	{
+		return getLPTSTRLength(p0) * 2;
+	}
 
-	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe extern static ulong getLPTSTRLength(char *p0);
+	internal unsafe static ulong getLPTSTRLength(char *p0)
+	{
+		// Characters up to the terminator, counting the terminator.
+		return (ulong)toString(p0).Length + 1;
+	}
 
 	[DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "SendMessageW", SetLastError = true)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe extern static long SendMessageW(HWND__ *p0, uint p1, ulong p2, long p3);
+
+	internal unsafe static char* GlobalXmlData;
+
+	// The context, operation and message of the last error.
+	internal static string GlobalErrorText;
+
+	internal static void setErrorCode(string message, string opString, string ctxName)
+	{
+		GlobalErrorText = ctxName + ": " + opString + ": " + message;
+	}
+
+	internal unsafe static string toString(char* text)
+	{
+		return new string(text);
+	}
 
 	/// <summary>
 	/// True only for the six listed card access codes.
@@ -80,6 +102,15 @@ internal partial class Module1
 			// Only these four names are accepted. Names are case-sensitive.
 			throw new ArgumentException("Unsupported hash algorithm: " + hashAlgorithm);
 		}
+	}
+
+	internal static byte[] CanonicalizeXML(string xmlToProcess, Transform canonicalizationMethod, Encoding encoding)
+	{
+		canonicalizationMethod.LoadInput(new MemoryStream(encoding.GetBytes(xmlToProcess)));
+		Stream output = (Stream)canonicalizationMethod.GetOutput(typeof(Stream));
+		MemoryStream memoryStream = new MemoryStream();
+		output.CopyTo(memoryStream);
+		return memoryStream.ToArray();
 	}
 
 	internal static byte[] CanonicalizeData(string xmlToProcess, Transform canonicalizationMethod, Encoding encoding)
@@ -281,7 +312,7 @@ internal partial class Module1
 		{
 			// Only IOException and XmlException are mapped to codes. Other exceptions propagate,
 			// and configDoc changes only on success.
-			xmlDocument.Load(path + "\\IHIS2config.xml");
+			xmlDocument.Load(Path.Combine(path, "IHIS2config.xml"));
 		}
 		catch (IOException ex)
 		{
@@ -330,6 +361,36 @@ internal partial class Module1
 	internal unsafe static int Java_si_velvilio_ihis2_IHIS2Jni_jniSetData(JNIEnv_* _env, _jobject* _self, int _handle, _jstring* _xmlData)
 	{
 		return Java_si_velvilio_ihis2_IHIS2Jni_jniGetData(_env, _self, _handle, _xmlData);
+	}
+
+	/// <summary>
+	/// Takes the XML string that Java passes in into the shared data and returns its size in
+	/// bytes. A null string clears the shared data.
+	/// </summary>
+	internal unsafe static int Java_si_velvilio_ihis2_IHIS2Jni_jniGetData(JNIEnv_* _env, _jobject* _self, int _handle, _jstring* _xmlData)
+	{
+		uint rv = checkGlobalIHISHandle(_handle);
+		if (rv != 0)
+		{
+			return (int)rv;
+		}
+		int size = 0;
+		if (_xmlData == null)
+		{
+			SetGlobalData(null, &size);
+			return size;
+		}
+		// GetStringLength, GetStringChars and ReleaseStringChars of the JNI function table.
+		int length = ((delegate* unmanaged<JNIEnv_*, _jstring*, int>)_env->functions[164])(_env, _xmlData);
+		char* chars = ((delegate* unmanaged<JNIEnv_*, _jstring*, byte*, char*>)_env->functions[165])(_env, _xmlData, null);
+		// The characters of a Java string are not null-terminated.
+		string xml = new string(chars, 0, length);
+		((delegate* unmanaged<JNIEnv_*, _jstring*, char*, void>)_env->functions[166])(_env, _xmlData, chars);
+		fixed (char* xmlData = xml)
+		{
+			SetGlobalData(xmlData, &size);
+		}
+		return size;
 	}
 
 	internal unsafe static long SendMessage(HWND__* hWnd, uint Msg, ulong wParam, long lParam)
@@ -383,7 +444,7 @@ internal partial class Module1
 			return xml;
 		}
 		int num2 = xml.Substring(0, num).LastIndexOf("\n");
-		int startIndex = ((num2 >= 0) ? num2 : num);
+		int startIndex = num2;
 		checked
 		{
 			int num3 = startIndex + 1;
