@@ -358,16 +358,11 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static int Java_si_velvilio_ihis2_IHIS2Jni_jniSetData(JNIEnv_* _env, _jobject* _self, int _handle, _jstring* _xmlData)
-	{
-		return Java_si_velvilio_ihis2_IHIS2Jni_jniGetData(_env, _self, _handle, _xmlData);
-	}
-
 	/// <summary>
 	/// Takes the XML string that Java passes in into the shared data and returns its size in
 	/// bytes. A null string clears the shared data.
 	/// </summary>
-	internal unsafe static int Java_si_velvilio_ihis2_IHIS2Jni_jniGetData(JNIEnv_* _env, _jobject* _self, int _handle, _jstring* _xmlData)
+	internal unsafe static int Java_si_velvilio_ihis2_IHIS2Jni_jniSetData(JNIEnv_* _env, _jobject* _self, int _handle, _jstring* _xmlData)
 	{
 		uint rv = checkGlobalIHISHandle(_handle);
 		if (rv != 0)
@@ -449,11 +444,10 @@ internal partial class Module1
 		{
 			int num3 = startIndex + 1;
 			int num4 = xml.Substring(num3, xml.Length - startIndex - 1).IndexOf("\n");
-			// If there is no newline after the line start, only the identifier length plus one
-			// character is removed.
+			// If there is no newline after the line start, the rest of the text is removed.
 			if (num4 <= 0)
 			{
-				num4 = identifier.Length;
+				num4 = xml.Length - num3 - 1;
 			}
 			string text = "";
 			return xml.Replace(xml.Substring(num3, num4 + 1), text);

@@ -132,6 +132,7 @@ public unsafe class Module1Tests
 		Assert.Equal("a\nb", Module1.removeXmlTemplateIdentifier("a\nX1\nb", "X1"));
 		Assert.Equal("b", Module1.removeXmlTemplateIdentifier("X1\nb", "X1"));
 		Assert.Equal("a\nb", Module1.removeXmlTemplateIdentifier("a\nb", "X1"));
+		Assert.Equal("a\n", Module1.removeXmlTemplateIdentifier("a\nX1", "X1"));
 	}
 
 	[Fact]
