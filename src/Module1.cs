@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
@@ -15,37 +14,37 @@ internal partial class Module1
 	public static extern unsafe bool SslEmptyCache(sbyte *pszTargetName, int dwFlags);
 
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static void *NewArray(ulong p0)
+	internal unsafe static void *NewArray(ulong size)
 	{
-		return NativeMemory.Alloc(checked((nuint)p0));
+		return NativeMemory.Alloc(checked((nuint)size));
 	}
 
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static void DeleteArray(void *p0)
+	internal unsafe static void DeleteArray(void *array)
 	{
-		NativeMemory.Free(p0);
+		NativeMemory.Free(array);
 	}
 
 	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "wcscpy_s", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe extern static int wcscpy_s(char *p0, ulong p1, char *p2);
+	internal unsafe extern static int wcscpy_s(char *dest, ulong destSize, char *src);
 
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static ulong getLPTSTRSize(char *p0)
+	internal unsafe static ulong getLPTSTRSize(char *text)
 	{
-		return getLPTSTRLength(p0) * 2;
+		return getLPTSTRLength(text) * 2;
 	}
 
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static ulong getLPTSTRLength(char *p0)
+	internal unsafe static ulong getLPTSTRLength(char *text)
 	{
 		// Characters up to the terminator, counting the terminator.
-		return (ulong)toString(p0).Length + 1;
+		return (ulong)toString(text).Length + 1;
 	}
 
 	[DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "SendMessageW", SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe extern static long SendMessageW(HWND__ *p0, uint p1, ulong p2, long p3);
+	internal unsafe extern static long SendMessageW(HWND__ *hWnd, uint Msg, ulong wParam, long lParam);
 
 	internal unsafe static char* GlobalXmlData;
 
