@@ -77,10 +77,7 @@ internal partial class Module1
 		case 184549478u:
 			break;
 		default:
-		{
-			bool result = false;
-			return result;
-		}
+			return false;
 		}
 		return true;
 	}
@@ -293,10 +290,9 @@ internal partial class Module1
 		}
 		else
 		{
-			OperatingSystem oSVersion = Environment.OSVersion;
-			num = ((oSVersion.Version.Major >= 6) ? 1 : 0);
+			num = ((Environment.OSVersion.Version.Major >= 6) ? 1 : 0);
 		}
-		return (byte)num != 0;
+		return num != 0;
 	}
 
 	internal static uint checkGlobalIHISHandle(int handle)
@@ -315,16 +311,12 @@ internal partial class Module1
 		}
 		catch (IOException ex)
 		{
-			string ctxName = "loadIHIS2Config";
-			string opString = "Exception";
-			setErrorCode(ex.Message, opString, ctxName);
+			setErrorCode(ex.Message, "Exception", "loadIHIS2Config");
 			return 184549379u;
 		}
 		catch (XmlException ex2)
 		{
-			string ctxName2 = "loadIHIS2Config";
-			string opString2 = "Exception";
-			setErrorCode(ex2.Message, opString2, ctxName2);
+			setErrorCode(ex2.Message, "Exception", "loadIHIS2Config");
 			return 184549401u;
 		}
 		configDoc = xmlDocument;
@@ -334,12 +326,12 @@ internal partial class Module1
 	internal unsafe static void SetGlobalData(char* xml, int* size)
 	{
 		// The previous buffer is freed first, so only the most recent copy stays allocated.
-		if (GlobalXmlData != (void*)0)
+		if (GlobalXmlData != null)
 		{
 			DeleteArray(GlobalXmlData);
 		}
 		// A null input clears the shared data and reports a size of 0.
-		if (xml == (void*)0)
+		if (xml == null)
 		{
 			GlobalXmlData = null;
 			*size = 0;
@@ -349,7 +341,7 @@ internal partial class Module1
 			ulong lPTSTRLength = getLPTSTRLength(xml);
 			// Lengths above long.MaxValue request ulong.MaxValue bytes instead of letting the
 			// doubling wrap, so the allocation fails. Example: 10 characters gives 20 bytes.
-			ulong num = ((lPTSTRLength <= 9223372036854775807L) ? checked(lPTSTRLength * 2) : ulong.MaxValue);
+			ulong num = ((lPTSTRLength <= long.MaxValue) ? checked(lPTSTRLength * 2) : ulong.MaxValue);
 			GlobalXmlData = (char*)NewArray(num);
 			// The count passed here is in characters, while the allocation above is in bytes.
 			wcscpy_s(GlobalXmlData, getLPTSTRLength(xml), xml);
@@ -438,27 +430,24 @@ internal partial class Module1
 			return xml;
 		}
 		int num2 = xml.Substring(0, num).LastIndexOf("\n");
-		int startIndex = num2;
 		checked
 		{
-			int num3 = startIndex + 1;
-			int num4 = xml.Substring(num3, xml.Length - startIndex - 1).IndexOf("\n");
+			int num3 = num2 + 1;
+			int num4 = xml.Substring(num3, xml.Length - num2 - 1).IndexOf("\n");
 			// If there is no newline after the line start, the rest of the text is removed.
 			if (num4 <= 0)
 			{
 				num4 = xml.Length - num3 - 1;
 			}
-			string text = "";
-			return xml.Replace(xml.Substring(num3, num4 + 1), text);
+			return xml.Replace(xml.Substring(num3, num4 + 1), "");
 		}
 	}
 
 	internal unsafe static string TransformAPIintoISIScheme(char* xmlData, XmlDocument returnXMLdoc)
 	{
-		string text = toString(xmlData);
 		XmlDocument xmlDocument = new XmlDocument();
 		xmlDocument.PreserveWhitespace = true;
-		xmlDocument.LoadXml(text);
+		xmlDocument.LoadXml(toString(xmlData));
 		// Each "//" query searches the whole document, not only below the element it is called on.
 		XmlElement xmlElement = (XmlElement)returnXMLdoc.SelectSingleNode("//*[name()='VhodniPodatki']");
 		XmlElement xmlElement2 = (XmlElement)xmlDocument.SelectSingleNode("//*[name()='VhodniPodatki']");
@@ -469,8 +458,7 @@ internal partial class Module1
 		}
 		else
 		{
-			XmlElement xmlElement4 = null;
-			xmlElement3 = xmlElement4;
+			xmlElement3 = null;
 		}
 		if (xmlElement != null)
 		{
@@ -493,8 +481,7 @@ internal partial class Module1
 		}
 		else
 		{
-			XmlElement xmlElement5 = null;
-			tehnicniPodatki = xmlElement5;
+			tehnicniPodatki = null;
 		}
 		if (xmlElement3 != null)
 		{
@@ -512,8 +499,7 @@ internal partial class Module1
 		}
 		else
 		{
-			XmlElement xmlElement6 = null;
-			xmlElement3 = xmlElement6;
+			xmlElement3 = null;
 		}
 		if (xmlElement3 != null)
 		{
