@@ -142,29 +142,29 @@ internal partial class Module1
 		{
 			return -1;
 		}
-		string text = null;
-		string text2 = null;
+		string issuerName = null;
+		string serialNumber = null;
 		// A value of the form "subject;issuer;serial" narrows the match by issuer and serial
 		// number. Any other number of parts is compared whole against the subject name.
-		string[] array = certificateSearchName.Split(new string[1] { ";" }, StringSplitOptions.None);
-		if (array.Length == 3)
+		string[] parts = certificateSearchName.Split(new string[1] { ";" }, StringSplitOptions.None);
+		if (parts.Length == 3)
 		{
-			certificateSearchName = array[0];
-			text = array[1];
-			text2 = array[2];
+			certificateSearchName = parts[0];
+			issuerName = parts[1];
+			serialNumber = parts[2];
 		}
-		int result = -1;
+		int index = -1;
 		*numberOfMatches = 0;
 		for (int i = 0; i < collectionToSearch.Count; i++)
 		{
 			X509Certificate2 x509Certificate = collectionToSearch[i];
-			if (x509Certificate.GetNameInfo(X509NameType.SimpleName, forIssuer: false) == certificateSearchName && (text == null || x509Certificate.GetNameInfo(X509NameType.SimpleName, forIssuer: true) == text) && (text2 == null || x509Certificate.SerialNumber == text2))
+			if (x509Certificate.GetNameInfo(X509NameType.SimpleName, forIssuer: false) == certificateSearchName && (issuerName == null || x509Certificate.GetNameInfo(X509NameType.SimpleName, forIssuer: true) == issuerName) && (serialNumber == null || x509Certificate.SerialNumber == serialNumber))
 			{
 				*numberOfMatches = *numberOfMatches + 1;
-				result = i;
+				index = i;
 			}
 		}
-		return result;
+		return index;
 	}
 
 	internal static string ToBase64String(string input)
@@ -191,28 +191,28 @@ internal partial class Module1
 	/// </summary>
 	internal static string getCurrentDateAndTime()
 	{
-		string text = "\"";
-		text = text + Convert.ToString(DateTime.Now.Year) + "-";
-		text = text + Convert.ToString(DateTime.Now.Month).PadLeft(2, '0') + "-";
-		text = text + Convert.ToString(DateTime.Now.Day).PadLeft(2, '0') + "T";
-		text = text + Convert.ToString(DateTime.Now.Hour).PadLeft(2, '0') + ":";
-		text = text + Convert.ToString(DateTime.Now.Minute).PadLeft(2, '0') + ":";
-		return text + Convert.ToString(DateTime.Now.Second).PadLeft(2, '0') + "\"";
+		string dateAndTime = "\"";
+		dateAndTime = dateAndTime + Convert.ToString(DateTime.Now.Year) + "-";
+		dateAndTime = dateAndTime + Convert.ToString(DateTime.Now.Month).PadLeft(2, '0') + "-";
+		dateAndTime = dateAndTime + Convert.ToString(DateTime.Now.Day).PadLeft(2, '0') + "T";
+		dateAndTime = dateAndTime + Convert.ToString(DateTime.Now.Hour).PadLeft(2, '0') + ":";
+		dateAndTime = dateAndTime + Convert.ToString(DateTime.Now.Minute).PadLeft(2, '0') + ":";
+		return dateAndTime + Convert.ToString(DateTime.Now.Second).PadLeft(2, '0') + "\"";
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsTimestampExpired(string unixTimestampMs)
 	{
-		long result = 0L;
+		long milliseconds;
 		// A value that cannot be parsed counts as expired.
-		if (!long.TryParse(unixTimestampMs, out result))
+		if (!long.TryParse(unixTimestampMs, out milliseconds))
 		{
 			return true;
 		}
-		DateTime dateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+		DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 		// Milliseconds since 1970-01-01 UTC, compared against UTC now.
-		DateTime t = dateTime.AddMilliseconds(result);
-		return DateTime.UtcNow > t;
+		DateTime timestamp = unixEpoch.AddMilliseconds(milliseconds);
+		return DateTime.UtcNow > timestamp;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -224,24 +224,24 @@ internal partial class Module1
 		{
 			if (stringList != "")
 			{
-				string[] array = stringList.Split(';');
-				int num = 0;
+				string[] items = stringList.Split(';');
+				int i = 0;
 				while (true)
 				{
-					if (num < array.Length)
+					if (i < items.Length)
 					{
 						if (containsToMatch)
 						{
-							if (item.Contains(array[num]))
+							if (item.Contains(items[i]))
 							{
 								return true;
 							}
 						}
-						else if (item.Equals(array[num]))
+						else if (item.Equals(items[i]))
 						{
 							break;
 						}
-						num++;
+						i++;
 						continue;
 					}
 					return false;
@@ -261,8 +261,8 @@ internal partial class Module1
 		}
 		// The separator is added only when the list already has content, so no leading ';' is
 		// produced.
-		string text = ((stringList.Length > 0) ? ";" : "");
-		return stringList + text + item;
+		string separator = ((stringList.Length > 0) ? ";" : "");
+		return stringList + separator + item;
 	}
 
 	internal static string removeItemFromList(string stringList, string item)
@@ -282,17 +282,17 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsCorrectOSVersion()
 	{
-		int num;
+		int correct;
 		// Accepts version 5.1 and above, or any major version of 6 or higher.
 		if (Environment.OSVersion.Version.Major == 5 && Environment.OSVersion.Version.Minor >= 1)
 		{
-			num = 1;
+			correct = 1;
 		}
 		else
 		{
-			num = ((Environment.OSVersion.Version.Major >= 6) ? 1 : 0);
+			correct = ((Environment.OSVersion.Version.Major >= 6) ? 1 : 0);
 		}
-		return num != 0;
+		return correct != 0;
 	}
 
 	internal static uint checkGlobalIHISHandle(int handle)
@@ -338,11 +338,11 @@ internal partial class Module1
 		}
 		else
 		{
-			ulong lPTSTRLength = getLPTSTRLength(xml);
+			ulong length = getLPTSTRLength(xml);
 			// Lengths above long.MaxValue request ulong.MaxValue bytes instead of letting the
 			// doubling wrap, so the allocation fails. Example: 10 characters gives 20 bytes.
-			ulong num = ((lPTSTRLength <= long.MaxValue) ? checked(lPTSTRLength * 2) : ulong.MaxValue);
-			GlobalXmlData = (char*)NewArray(num);
+			ulong byteCount = ((length <= long.MaxValue) ? checked(length * 2) : ulong.MaxValue);
+			GlobalXmlData = (char*)NewArray(byteCount);
 			// The count passed here is in characters, while the allocation above is in bytes.
 			wcscpy_s(GlobalXmlData, getLPTSTRLength(xml), xml);
 			*size = (int)getLPTSTRSize(GlobalXmlData);
@@ -424,86 +424,87 @@ internal partial class Module1
 		{
 			return xml;
 		}
-		int num = xml.IndexOf(identifier);
-		if (num < 0)
+		int index = xml.IndexOf(identifier);
+		if (index < 0)
 		{
 			return xml;
 		}
-		int num2 = xml.Substring(0, num).LastIndexOf("\n");
+		int previousNewline = xml.Substring(0, index).LastIndexOf("\n");
 		checked
 		{
-			int num3 = num2 + 1;
-			int num4 = xml.Substring(num3, xml.Length - num2 - 1).IndexOf("\n");
+			int lineStart = previousNewline + 1;
+			int lineLength = xml.Substring(lineStart, xml.Length - previousNewline - 1).IndexOf("\n");
 			// If there is no newline after the line start, the rest of the text is removed.
-			if (num4 <= 0)
+			if (lineLength <= 0)
 			{
-				num4 = xml.Length - num3 - 1;
+				lineLength = xml.Length - lineStart - 1;
 			}
-			return xml.Replace(xml.Substring(num3, num4 + 1), "");
+			return xml.Replace(xml.Substring(lineStart, lineLength + 1), "");
 		}
 	}
 
 	internal unsafe static string TransformAPIintoISIScheme(char* xmlData, XmlDocument returnXMLdoc)
 	{
-		XmlDocument xmlDocument = new XmlDocument();
-		xmlDocument.PreserveWhitespace = true;
-		xmlDocument.LoadXml(toString(xmlData));
+		XmlDocument apiDocument = new XmlDocument();
+		apiDocument.PreserveWhitespace = true;
+		apiDocument.LoadXml(toString(xmlData));
 		// Each "//" query searches the whole document, not only below the element it is called on.
-		XmlElement xmlElement = (XmlElement)returnXMLdoc.SelectSingleNode("//*[name()='VhodniPodatki']");
-		XmlElement xmlElement2 = (XmlElement)xmlDocument.SelectSingleNode("//*[name()='VhodniPodatki']");
-		XmlElement xmlElement3;
-		if (xmlElement2 != null)
+		XmlElement vhodniPodatki = (XmlElement)returnXMLdoc.SelectSingleNode("//*[name()='VhodniPodatki']");
+		XmlElement apiVhodniPodatki = (XmlElement)apiDocument.SelectSingleNode("//*[name()='VhodniPodatki']");
+		XmlElement vsebinskiPodatki;
+		if (apiVhodniPodatki != null)
 		{
-			xmlElement3 = (XmlElement)xmlElement2.SelectSingleNode("//*[name()='VsebinskiPodatki']");
+			vsebinskiPodatki = (XmlElement)apiVhodniPodatki.SelectSingleNode("//*[name()='VsebinskiPodatki']");
 		}
 		else
 		{
-			xmlElement3 = null;
+			vsebinskiPodatki = null;
 		}
-		if (xmlElement != null)
+		XmlElement sistemskiPodatki;
+		if (vhodniPodatki != null)
 		{
-			if (xmlElement3 != null)
+			if (vsebinskiPodatki != null)
 			{
 				// The content data is copied into the target document before the system and
 				// technical elements are removed from it.
-				xmlElement.AppendChild(returnXMLdoc.ImportNode(xmlElement3, deep: true));
+				vhodniPodatki.AppendChild(returnXMLdoc.ImportNode(vsebinskiPodatki, deep: true));
 			}
-			xmlElement3 = (XmlElement)xmlElement.SelectSingleNode("//*[name()='SistemskiPodatki']");
+			sistemskiPodatki = (XmlElement)vhodniPodatki.SelectSingleNode("//*[name()='SistemskiPodatki']");
 		}
 		else
 		{
-			xmlElement3 = null;
+			sistemskiPodatki = null;
 		}
 		XmlElement tehnicniPodatki;
-		if (xmlElement != null)
+		if (vhodniPodatki != null)
 		{
-			tehnicniPodatki = (XmlElement)xmlElement.SelectSingleNode("//*[name()='TehnicniPodatki']");
+			tehnicniPodatki = (XmlElement)vhodniPodatki.SelectSingleNode("//*[name()='TehnicniPodatki']");
 		}
 		else
 		{
 			tehnicniPodatki = null;
 		}
-		if (xmlElement3 != null)
+		if (sistemskiPodatki != null)
 		{
-			xmlElement.RemoveChild(xmlElement3);
+			vhodniPodatki.RemoveChild(sistemskiPodatki);
 		}
 		if (tehnicniPodatki != null)
 		{
-			xmlElement.RemoveChild(tehnicniPodatki);
+			vhodniPodatki.RemoveChild(tehnicniPodatki);
 		}
 		// SistemskiPodatki is looked up again after the removals above, so a second occurrence is
 		// also removed.
-		if (xmlElement != null)
+		if (vhodniPodatki != null)
 		{
-			xmlElement3 = (XmlElement)xmlElement.SelectSingleNode("//*[name()='SistemskiPodatki']");
+			sistemskiPodatki = (XmlElement)vhodniPodatki.SelectSingleNode("//*[name()='SistemskiPodatki']");
 		}
 		else
 		{
-			xmlElement3 = null;
+			sistemskiPodatki = null;
 		}
-		if (xmlElement3 != null)
+		if (sistemskiPodatki != null)
 		{
-			xmlElement.RemoveChild(xmlElement3);
+			vhodniPodatki.RemoveChild(sistemskiPodatki);
 		}
 		// The final rename is a plain text replace, so it also changes any other text containing
 		// TehnicniPodatki.
