@@ -39,7 +39,7 @@ internal partial class Module1
 	internal unsafe static ulong getLPTSTRLength(char *text)
 	{
 		// Characters up to the terminator, counting the terminator.
-		return (ulong)toString(text).Length + 1;
+		return (ulong)MemoryMarshal.CreateReadOnlySpanFromNullTerminated(text).Length + 1;
 	}
 
 	[DllImport("user32.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "SendMessageW", SetLastError = true)]
